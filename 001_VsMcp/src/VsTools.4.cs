@@ -297,5 +297,63 @@ namespace VsMcp
             await Task.Delay(750);
             return await LastBuildResultAsync(true);
         }
-    }
+    
+        static JObject BuildWaitTool() => Tool("build_wait",
+            "Wait for the running build to finish and return its result (errors and the end of the build log). Returns at once with the last build's result when no build runs.",
+            new JObject { ["timeout_seconds"] = Prop("integer", "How long to wait (max 280); the build keeps running after a timeout", 50) });
+
+        static JObject ExceptionSettingsTool() => Tool("exception_settings",
+            "Which exceptions the debugger breaks on when thrown. Without 'exception' lists the exception groups, or with 'group' the group's exceptions that break when thrown; with group, exception and break_when_thrown sets one (adding it to the group when missing).",
+            new JObject
+            {
+                ["group"]             = Prop("string", "Exception group, e.g. 'Common Language Runtime Exceptions' (alias 'clr'), 'C++ Exceptions', 'Win32 Exceptions'"),
+                ["exception"]         = Prop("string", "Exception name, e.g. 'System.NullReferenceException'"),
+                ["break_when_thrown"] = Prop("boolean", "Break when the exception is thrown"),
+            });
+
+        /// build_wait's answer from the build-event fields: the last build's summary, or a note when
+        /// no build ran in this Visual Studio session. waited says whether a running build was waited for.
+        async Task<JToken> LastBuildResultAsync(bool waited)
+        {
+            DateTime? began, ended;
+            string what;
+            lock (_lock) { began = _buildBegan; ended = _buildEnded; what = _buildWhat; }
+            if (began == null)
+                return new JObject { ["finished"] = true, ["waited"] = waited, ["note"] = "No build has run in this Visual Studio session yet." };
+            JObject summary = await BuildSummaryAsync(what, began.Value);
+            summary["elapsed_seconds"] = (int)((ended ?? DateTime.Now) - began.Value).TotalSeconds;
+            summary["ended"] = Iso(ended);
+            summary["waited"] = waited;
+            return summary;
+        }
+
+        async Task<JToken> ExceptionSettingsAsync(JObject a)
+        {
+            string groupName = (string)a["group"];
+            string name = (string)a["exception"];
+            bool? breakWhenThrown = (bool?)a["break_when_thrown"];
+
+            await _jtf.SwitchToMainThreadAsync();
+            ExceptionGroups groups = ((Debugger3)_dte.Debugger).ExceptionGroups;
+            if (string.IsNullOrEmpty(name))
+            {
+                if (string.IsNullOrEmpty(groupName))
+                {
+                    var list = new JArray();
+                    foreach (ExceptionSettings g in groups) list.Add(new JObject { ["group"] = g.Name, ["exceptions"] = g.Count });
+                    return new JObject { ["groups"] = list };
+                }
+                ExceptionSettings group = FindExceptionGroup(groups, groupName);
+                var thrown = new JArray();
+                foreach (ExceptionSetting s in group) if (s.BreakWhenThrown) thrown.Add(s.Name);
+                return new JObject { ["group"] = group.Name, ["break_when_thrown"] = thrown };
+            }
+            if (string.IsNullOrEmpty(groupName) || breakWhenThrown == null)
+                throw new ArgumentException("Setting an exception needs group, exception and break_when_thrown.");
+            ExceptionSettings target = FindExceptionGroup(groups, groupName);
+            ExceptionSetting setting = FindException(target, name) ?? target.NewException(name, 0);
+            target.SetBreakWhenThrown(breakWhenThrown.Value, setting);
+            return new JObject { ["group"] = target.Name, ["exception"] = setting.Name, ["break_when_thrown"] = setting.BreakWhenThrown };
+        }
+}
 }

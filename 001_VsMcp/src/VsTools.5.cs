@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using EnvDTE;
 using Microsoft.VisualStudio.Threading;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace VsMcp
@@ -215,7 +218,7 @@ namespace VsMcp
             return await WaitResultAsync(until, reason, started, matched);
         }
 
-        public async Task<List<JObject>> ListInstancesAsync()
+        public async Task<List<JObject>> FindInstancesAsync()
         {
             JObject self = (JObject)await SolutionInfoAsync();
             await TaskScheduler.Default;
@@ -280,5 +283,58 @@ namespace VsMcp
                 result["note"] = "File is over 64 MB: only its last 64 MB were read (line numbers count from there).";
             return result;
         }
-    }
+    
+        /// The VsMcp instance on another port, as instances lists it; null when nothing answers there.
+        async Task<JObject> ProbeAsync(int port)
+        {
+            try
+            {
+                JObject resp = await PostToolCallAsync(port, "solution_info", new JObject(), TimeSpan.FromSeconds(3));
+                var result = resp["result"] as JObject;
+                string text = (string)result?["content"]?[0]?["text"];
+                if (text == null || (bool?)result["isError"] == true) return null;
+                JObject info = JObject.Parse(text);
+                // Only a VsMcp server reports its own port in solution_info.
+                return info["mcp_port"] == null ? null : Summary(info, port, false);
+            }
+            catch (Exception) { return null; }
+        }
+
+        static JObject Summary(JObject info, int port, bool self) => new JObject
+        {
+            ["port"] = port,
+            ["process_id"] = info["process_id"],
+            ["solution"] = info["solution"],
+            ["visual_studio"] = info["visual_studio"],
+            ["this_instance"] = self,
+        };
+
+        /// The JSON-RPC response of one tools/call POSTed to the instance on port.
+        async Task<JObject> PostToolCallAsync(int port, string tool, JObject args, TimeSpan timeout)
+        {
+            var body = new JObject
+            {
+                ["jsonrpc"] = "2.0",
+                ["id"] = 1,
+                ["method"] = "tools/call",
+                ["params"] = new JObject { ["name"] = tool, ["arguments"] = args },
+            };
+            using (var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + port + "/mcp"))
+            using (var cts = new CancellationTokenSource(timeout))
+            {
+                request.Content = new StringContent(body.ToString(Formatting.None), System.Text.Encoding.UTF8, "application/json");
+                if (Token != null) request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Token);
+                HttpResponseMessage response;
+                try { response = await Http.SendAsync(request, cts.Token).ConfigureAwait(false); }
+                catch (OperationCanceledException) { throw new TimeoutException($"port {port}: no answer within {(int)timeout.TotalSeconds} s."); }
+                using (response)
+                {
+                    string text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    if (!response.IsSuccessStatusCode)
+                        throw new InvalidOperationException($"port {port}: HTTP {(int)response.StatusCode} {text}");
+                    return JObject.Parse(text);
+                }
+            }
+        }
+}
 }

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using EnvDTE;
 using Microsoft.VisualStudio.Threading;
 using Newtonsoft.Json.Linq;
@@ -155,5 +159,154 @@ namespace VsMcp
             }
             return TestRunState(run, maxFails);
         }
-    }
+    
+        static JObject TestTool() => Tool("run_tests",
+            "Build and run the solution's unit tests (vstest) and return the counts and the failed tests. A run that outlasts timeout_seconds keeps going: follow it with test_status.",
+            new JObject
+            {
+                ["project"]         = Prop("string", "Test project name or unique name. Omit for every test project of the solution."),
+                ["filter"]          = Prop("string", "vstest /TestCaseFilter expression, e.g. 'FullyQualifiedName~Parser'"),
+                ["build"]           = Prop("boolean", "Build first", true),
+                ["timeout_seconds"] = Prop("integer", "How long to wait for build and tests together (max 280)", 50),
+                ["max_failures"]    = Prop("integer", "Maximum failed tests to list", 20),
+            });
+
+        static JObject TestStatusTool() => Tool("test_status",
+            "State of the last run_tests run: running or finished, counts, failed tests and the end of its output. Can wait for it or cancel it.",
+            new JObject
+            {
+                ["wait_seconds"] = Prop("integer", "Wait up to this long for the run to finish (max 280)", 0),
+                ["cancel"]       = Prop("boolean", "Stop the running test run", false),
+                ["max_failures"] = Prop("integer", "Maximum failed tests to list", 20),
+            });
+
+        /// The solution's test projects (through solution folders): those whose project file
+        /// matches TestProjectMarker; with project, that one only.
+        List<Project> FindTestProjects(string project)
+        {
+            Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(nameof(FindTestProjects));
+            var found = new List<Project>();
+            void Walk(Project p)
+            {
+                if (p == null) return;
+                if (p.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+                {
+                    foreach (ProjectItem pi in p.ProjectItems) Walk(pi.SubProject);
+                    return;
+                }
+                string file = null, unique = null;
+                try { file = p.FullName; unique = p.UniqueName; } catch { }
+                if (string.IsNullOrEmpty(file) || !File.Exists(file) || !TestProjectMarker.IsMatch(File.ReadAllText(file))) return;
+                if (string.IsNullOrEmpty(project) || string.Equals(p.Name, project, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(unique, project, StringComparison.OrdinalIgnoreCase))
+                    found.Add(p);
+            }
+            foreach (Project p in _dte.Solution.Projects) Walk(p);
+            if (found.Count == 0)
+                throw new ArgumentException(string.IsNullOrEmpty(project)
+                    ? "No test projects in this solution."
+                    : "No test project named '" + project + "' (see solution_info).");
+            return found;
+        }
+
+        /// Full path of the project's built assembly for the active configuration.
+        static string OutputAssembly(Project p)
+        {
+            Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(nameof(OutputAssembly));
+            try
+            {
+                string dir = (string)p.Properties.Item("FullPath").Value;
+                string outputPath = (string)p.ConfigurationManager.ActiveConfiguration.Properties.Item("OutputPath").Value;
+                string file = (string)p.Properties.Item("OutputFileName").Value;
+                return Path.GetFullPath(Path.Combine(dir, outputPath, file));
+            }
+            catch (Exception) { return null; }
+        }
+
+        /// Starts vstest.console on the assemblies with a TRX logger and makes it the current run.
+        TestRun StartVsTest(string vstest, List<string> assemblies, string filter, string label)
+        {
+            string results = Path.Combine(Path.GetTempPath(), "VsMcp", "TestResults", DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
+            Directory.CreateDirectory(results);
+            var run = new TestRun { What = label, Started = DateTime.Now, Trx = Path.Combine(results, "results.trx") };
+            var psi = new ProcessStartInfo(vstest)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
+            };
+            foreach (string assembly in assemblies) psi.ArgumentList.Add(assembly);
+            if (!string.IsNullOrEmpty(filter)) psi.ArgumentList.Add("/TestCaseFilter:" + filter);
+            psi.ArgumentList.Add("/logger:trx;LogFileName=results.trx");
+            psi.ArgumentList.Add("/ResultsDirectory:" + results);
+
+            var process = new System.Diagnostics.Process { StartInfo = psi, EnableRaisingEvents = true };
+            DataReceivedEventHandler onLine = (s, e) =>
+            {
+                if (e.Data == null) return;
+                lock (run.Output)
+                {
+                    run.Output.Add(e.Data);
+                    if (run.Output.Count > MaxTestOutputLines) run.Output.RemoveAt(0);
+                }
+            };
+            process.OutputDataReceived += onLine;
+            process.ErrorDataReceived += onLine;
+            process.Exited += (s, e) =>
+            {
+                process.WaitForExit(); // drains the redirected output
+                run.ExitCode = process.ExitCode;
+                run.Ended = DateTime.Now;
+                run.Done.TrySetResult(true);
+            };
+            run.Process = process;
+            lock (_lock) _testRun = run;
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return run;
+        }
+
+        /// The run's state: counts from the TRX (else from the console summary), failed tests, output tail.
+        JObject TestRunState(TestRun run, int maxFails)
+        {
+            List<string> output;
+            lock (run.Output) output = run.Output.ToList();
+            var o = new JObject
+            {
+                ["state"] = run.Ended == null ? "running" : run.Canceled ? "canceled" : "finished",
+                ["what"] = run.What,
+                ["elapsed_seconds"] = (int)((run.Ended ?? DateTime.Now) - run.Started).TotalSeconds,
+                ["exit_code"] = run.ExitCode,
+            };
+            if (run.Ended != null && File.Exists(run.Trx))
+            {
+                XElement root = XDocument.Load(run.Trx).Root;
+                XElement counters = root.Descendants().FirstOrDefault(e => e.Name.LocalName == "Counters");
+                o["total"] = int.Parse(AttrValue(counters, "total") ?? "0");
+                o["passed"] = int.Parse(AttrValue(counters, "passed") ?? "0");
+                o["failed"] = int.Parse(AttrValue(counters, "failed") ?? "0");
+                o["skipped"] = int.Parse(AttrValue(counters, "notExecuted") ?? "0");
+                var failures = new JArray();
+                foreach (XElement r in root.Descendants().Where(e => e.Name.LocalName == "UnitTestResult" && AttrValue(e, "outcome") == "Failed").Take(maxFails))
+                    failures.Add(new JObject { ["test"] = AttrValue(r, "testName"), ["message"] = ElementValue(r, "Output", "ErrorInfo", "Message") });
+                o["failures"] = failures;
+                o["trx"] = run.Trx;
+            }
+            else
+            {
+                foreach (string line in output)
+                {
+                    Match m = ConsoleCount.Match(line);
+                    if (m.Success) o[m.Groups[1].Value.StartsWith("Total", StringComparison.OrdinalIgnoreCase) ? "total" : m.Groups[1].Value.ToLowerInvariant()] = int.Parse(m.Groups[2].Value);
+                }
+            }
+            o["output_tail"] = new JArray(output.Skip(Math.Max(0, output.Count - 20)));
+            return o;
+        }
+
+        /// Ends the process and its children.
+        static void KillTree(System.Diagnostics.Process process)
+        {
+            try { process?.Kill(entireProcessTree: true); } catch (Exception) { }
+        }
+}
 }

@@ -356,9 +356,9 @@ namespace VsMcp
                 case "build": return await BuildAsync(a);
                 case "build_status": return await BuildStatusAsync();
                 case "build_cancel": return await CommandAsync("Build.Cancel", "");
-                case "get_build_log": return await GetBuildLogAsync(a);
+                case "get_build_log": return await BuildLogAsync(a);
                 case "get_errors": return await GetErrorsAsync(a);
-                case "get_output": return await GetOutputAsync(a);
+                case "get_output": return await ReadOutputPaneAsync(a);
                 case "debug_state": return await DebugStateAsync(a);
                 case "debug_start": return await DebugStartAsync(a);
                 case "debug_continue": return await DebugContinueAsync();
@@ -451,7 +451,7 @@ namespace VsMcp
             return new JObject
             {
                 ["visual_studio"]   = _dte.Edition + " " + _dte.Version,
-                ["process_id"]      = Process.GetCurrentProcess().Id,
+                ["process_id"]      = System.Diagnostics.Process.GetCurrentProcess().Id,
                 ["mcp_port"]        = Port,
                 ["solution"]        = sol.IsOpen ? sol.FullName : null,
                 ["configuration"]   = ac?.Name,
