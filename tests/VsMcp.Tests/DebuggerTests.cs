@@ -46,8 +46,7 @@ namespace VsMcp.Tests
             string log = Path.Combine(_f.Dir, "app.log");
             File.WriteAllText(log, "old ready\n");
             var waiting = Task.Run(() => Wait(new { pattern = "ready", source = log, timeout_seconds = 30 }));
-            Thread.Sleep(600);
-            File.AppendAllText(log, "now ready\n");
+            for (int i = 0; i < 40 && !waiting.Wait(500); i++) File.AppendAllText(log, "now ready\n");
             Assert.Equal("now ready", (string)waiting.Result["matched_line"]);
 
             Assert.Contains("The debugger is in run mode", _vs.Fail("build"));

@@ -29,6 +29,8 @@ namespace VsMcp.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
             Environment.SetEnvironmentVariable("VSMCP_TOKEN", Token);
             Environment.SetEnvironmentVariable("DOTNET_CLI_TELEMETRY_OPTOUT", "1");
+            // The server under test shares this process and its thread pool with the blocking test calls.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
         }
 
         public HttpResponseMessage Send(HttpMethod method, string body, string token = Token, string path = "/mcp", Action<HttpRequestMessage> edit = null)
