@@ -12,6 +12,7 @@ namespace VsMcp.Tests
     sealed class Mcp
     {
         public const string Token = "test-token";
+        public const int BridgePort = 18764;
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(300) };
         readonly int _port;
         public string Lease;
@@ -25,9 +26,11 @@ namespace VsMcp.Tests
         internal static void Isolate()
         {
             string home = Path.Combine(Path.GetTempPath(), "vsmcp-tests-" + Environment.ProcessId);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+            foreach (var (name, dir) in new[] { ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config") })
+                Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(home, dir)).FullName);
             Environment.SetEnvironmentVariable("VSMCP_TOKEN", Token);
+            Environment.SetEnvironmentVariable("VSMCP_BRIDGE_PORT", BridgePort.ToString());
+            Environment.SetEnvironmentVariable("VSMCP_DEVENV", Programs.Devenv);
             Environment.SetEnvironmentVariable("DOTNET_CLI_TELEMETRY_OPTOUT", "1");
             // The server under test shares this process and its thread pool with the blocking test calls.
             System.Threading.ThreadPool.SetMinThreads(32, 32);
