@@ -26,7 +26,11 @@ namespace VsMcp.Tests
                 JObject status = Status();
                 Assert.Equal(service.Process.Id, (int)status["service"]["process_id"]);
                 Assert.Equal(window.Port, (int)status["windows"].Single()["port"]);
-                Assert.Equal(0, Started.Service().Process.WaitForExitAsync().Wait(20000) ? 0 : -1); // a second service on the port exits 0
+                using (var second = Started.Service()) // a second service on the port stays out of the way
+                {
+                    Assert.True(second.Process.WaitForExit(20000));
+                    Assert.Equal(0, second.Process.ExitCode);
+                }
 
                 var client = Client("s1", "/nowhere");
                 JToken init = client.Rpc("initialize", new JObject());
