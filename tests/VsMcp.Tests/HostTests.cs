@@ -165,6 +165,11 @@ namespace VsMcp.Tests
             Assert.Equal(new[] { "line 8", "line 9", "line 10" }, tail["lines"].Select(l => (string)l));
             Assert.Equal(7, (int)tail["from_line"]);
             Assert.Contains("absolute", _vs.Fail("read_log", new { path = "app.log" }));
+
+            Assert.Contains("No Unreal project", _vs.Fail("read_log"));
+            Directory.CreateDirectory(Path.Combine(_f.Dir, "Saved", "Logs"));
+            File.WriteAllText(Path.Combine(_f.Dir, "Saved", "Logs", "Calc.log"), "LogInit: engine up\n");
+            Assert.Equal("LogInit: engine up", (string)_vs.Call("read_log", new { path = "unreal" })["lines"].Single());
         }
 
         [Fact]

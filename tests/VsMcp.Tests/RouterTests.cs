@@ -93,6 +93,8 @@ namespace VsMcp.Tests
             JToken opened = Vs(s, new { action = "open", solution = broken });
             Assert.Equal(Path.Combine(broken, "Broken.sln"), (string)opened["solution"]);
             Assert.Equal(Path.Combine(broken, "Broken.sln"), (string)Vs(s, new { action = "close" })["closed"]);
+            Assert.Equal(Path.Combine(broken, "Broken.sln"), (string)Vs(s, new { action = "open", solution = Path.Combine(broken, "Broken.sln") })["solution"]);
+            Assert.Equal(Path.Combine(broken, "Broken.sln"), (string)Vs(s, new { action = "close", save = true })["closed"]);
             Assert.StartsWith("action must be status", Error(() => Vs(s, new { action = "nope" })));
         }
 
