@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -13,6 +14,15 @@ namespace Devenv
     {
         public ComAttribute(Type face) { Interface = face; }
         public Type Interface { get; }
+    }
+
+    /// <summary>A collection's items, counted and enumerated as the EnvDTE collections are.</summary>
+    class VsCollection<T> : IEnumerable
+    {
+        internal readonly List<T> Items;
+        public VsCollection(List<T> items = null) { Items = items ?? new List<T>(); }
+        public int Count => Items.Count;
+        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     /// <summary>

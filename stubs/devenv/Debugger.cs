@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -181,12 +180,9 @@ namespace Devenv
     }
 
     [Com(typeof(Processes))]
-    sealed class VsProcesses : IEnumerable
+    sealed class VsProcesses : VsCollection<VsProcess>
     {
-        readonly List<VsProcess> _items;
-        public VsProcesses(List<VsProcess> items) { _items = items; }
-        public int Count => _items.Count;
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public VsProcesses(List<VsProcess> items) : base(items) { }
     }
 
     [Com(typeof(Process2))]
@@ -224,12 +220,9 @@ namespace Devenv
     }
 
     [Com(typeof(Threads))]
-    sealed class VsThreads : IEnumerable
+    sealed class VsThreads : VsCollection<VsThread>
     {
-        internal readonly List<VsThread> Items;
-        public VsThreads(List<VsThread> items) { Items = items; }
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+        public VsThreads(List<VsThread> items) : base(items) { }
     }
 
     /// <summary>An OS thread of the debugged process, named and placed from /proc.</summary>
@@ -260,12 +253,9 @@ namespace Devenv
     }
 
     [Com(typeof(StackFrames))]
-    sealed class VsFrames : IEnumerable
+    sealed class VsFrames : VsCollection<VsFrame>
     {
-        internal readonly List<VsFrame> Items;
-        public VsFrames(List<VsFrame> items) { Items = items; }
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.GetEnumerator();
+        public VsFrames(List<VsFrame> items) : base(items) { }
     }
 
     [Com(typeof(StackFrame2))]
@@ -282,10 +272,8 @@ namespace Devenv
     }
 
     [Com(typeof(Expressions))]
-    sealed class VsExpressions : IEnumerable
+    sealed class VsExpressions : VsCollection<VsExpression>
     {
-        public int Count => 0;
-        public IEnumerator GetEnumerator() => Enumerable.Empty<VsExpression>().GetEnumerator();
     }
 
     [Com(typeof(Expression))]
@@ -300,12 +288,8 @@ namespace Devenv
     }
 
     [Com(typeof(Breakpoints))]
-    sealed class VsBreakpoints : IEnumerable
+    sealed class VsBreakpoints : VsCollection<VsBreakpoint>
     {
-        internal readonly List<VsBreakpoint> Items = new List<VsBreakpoint>();
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
-
         public VsBreakpoints Add(string function, string file, int line, int column, string condition, dbgBreakpointConditionType conditionType,
             string language, string data, int dataCount, string address, int hitCount, dbgHitCountType hitCountType)
         {
@@ -338,32 +322,24 @@ namespace Devenv
 
     /// <summary>The exception groups Visual Studio lists; the CLR group holds the runtime's exception types.</summary>
     [Com(typeof(ExceptionGroups))]
-    sealed class VsExceptionGroups : IEnumerable
+    sealed class VsExceptionGroups : VsCollection<VsExceptionSettings>
     {
-        readonly List<VsExceptionSettings> _groups = new[]
+        public VsExceptionGroups() : base(new[]
         {
             "C++ Exceptions", "Common Language Runtime Exceptions", "GPU Memory Access Exceptions", "Java Exceptions",
             "JavaScript Runtime Exceptions", "Managed Debugging Assistants", "Win32 Exceptions",
-        }.Select(n => new VsExceptionSettings(n)).ToList();
-
-        public VsExceptionGroups()
+        }.Select(n => new VsExceptionSettings(n)).ToList())
         {
-            _groups[1].Items.AddRange(typeof(object).Assembly.GetExportedTypes()
+            Items[1].Items.AddRange(typeof(object).Assembly.GetExportedTypes()
                 .Where(t => typeof(Exception).IsAssignableFrom(t)).Select(t => new VsExceptionSetting(t.FullName)).OrderBy(s => s.Name));
         }
-
-        public int Count => _groups.Count;
-        public IEnumerator GetEnumerator() => _groups.GetEnumerator();
     }
 
     [Com(typeof(ExceptionSettings))]
-    sealed class VsExceptionSettings : IEnumerable
+    sealed class VsExceptionSettings : VsCollection<VsExceptionSetting>
     {
-        internal readonly List<VsExceptionSetting> Items = new List<VsExceptionSetting>();
         public VsExceptionSettings(string name) { Name = name; }
         public string Name { get; }
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
 
         public VsExceptionSetting NewException(string name, uint code)
         {

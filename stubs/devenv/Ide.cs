@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -35,14 +34,14 @@ namespace Devenv
         public VsDocument ActiveDocument => Documents.Active;
         public VsItemOperations ItemOperations => new VsItemOperations(Documents);
 
-        internal VsPane Pane(string guid) => ToolWindows.OutputWindow.OutputWindowPanes.Panes.First(p => p.Guid == guid);
+        internal VsPane Pane(string guid) => ToolWindows.OutputWindow.OutputWindowPanes.Items.First(p => p.Guid == guid);
 
         public void ExecuteCommand(string name, string args)
         {
             switch (name)
             {
                 case "File.SaveAll":
-                    var unsaved = Documents.Open.Where(d => !d.Saved).ToList();
+                    var unsaved = Documents.Items.Where(d => !d.Saved).ToList();
                     if (unsaved.Count == 0) throw new COMException("Command \"File.SaveAll\" is not available.", E_FAIL);
                     foreach (VsDocument d in unsaved) d.Save("");
                     break;
@@ -122,19 +121,17 @@ namespace Devenv
     }
 
     [Com(typeof(OutputWindowPanes))]
-    sealed class VsPanes : IEnumerable
+    sealed class VsPanes : VsCollection<VsPane>
     {
         internal const string BuildGuid = "{1BD8A850-02D1-11D1-BEE7-00A0C913D1F8}";
         internal const string DebugGuid = "{FC076020-078A-11D1-A7DF-00A0C9110051}";
-        internal readonly List<VsPane> Panes = new List<VsPane> { new VsPane("Build", BuildGuid), new VsPane("Debug", DebugGuid) };
 
-        public int Count => Panes.Count;
-        public IEnumerator GetEnumerator() => Panes.ToList().GetEnumerator();
+        public VsPanes() : base(new List<VsPane> { new VsPane("Build", BuildGuid), new VsPane("Debug", DebugGuid) }) { }
 
         public VsPane Add(string name)
         {
             var pane = new VsPane(name, Guid.NewGuid().ToString("B").ToUpperInvariant());
-            Panes.Add(pane);
+            Items.Add(pane);
             return pane;
         }
     }
@@ -240,27 +237,23 @@ namespace Devenv
     // ------------------------------------------------------------------ documents
 
     [Com(typeof(Documents))]
-    sealed class VsDocuments : IEnumerable
+    sealed class VsDocuments : VsCollection<VsDocument>
     {
-        internal readonly List<VsDocument> Open = new List<VsDocument>();
         internal VsDocument Active;
-
-        public int Count => Open.Count;
-        public IEnumerator GetEnumerator() => Open.ToList().GetEnumerator();
 
         internal VsDocument OpenFile(string path)
         {
             string full = Path.GetFullPath(path);
             if (!File.Exists(full)) throw new COMException("The file '" + full + "' does not exist.", unchecked((int)0x80070002));
-            VsDocument doc = Open.FirstOrDefault(d => d.FullName == full);
-            if (doc == null) Open.Add(doc = new VsDocument(this, full));
+            VsDocument doc = Items.FirstOrDefault(d => d.FullName == full);
+            if (doc == null) Items.Add(doc = new VsDocument(this, full));
             return Active = doc;
         }
 
         internal void Remove(VsDocument doc)
         {
-            Open.Remove(doc);
-            if (Active == doc) Active = Open.LastOrDefault();
+            Items.Remove(doc);
+            if (Active == doc) Active = Items.LastOrDefault();
         }
     }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -105,7 +104,7 @@ namespace Devenv
 
         public void Close(bool saveFirst)
         {
-            foreach (VsDocument d in _dte.Documents.Open.ToList())
+            foreach (VsDocument d in _dte.Documents.Items.ToList())
                 d.Close(saveFirst ? vsSaveChanges.vsSaveChangesYes : vsSaveChanges.vsSaveChangesNo);
             Projects.Items.Clear();
             IsOpen = false;
@@ -122,19 +121,13 @@ namespace Devenv
     }
 
     [Com(typeof(Projects))]
-    sealed class VsProjects : IEnumerable
+    sealed class VsProjects : VsCollection<VsProject>
     {
-        internal readonly List<VsProject> Items = new List<VsProject>();
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     [Com(typeof(ProjectItems))]
-    sealed class VsProjectItems : IEnumerable
+    sealed class VsProjectItems : VsCollection<VsProjectItem>
     {
-        internal readonly List<VsProjectItem> Items = new List<VsProjectItem>();
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     [Com(typeof(ProjectItem))]
@@ -224,11 +217,8 @@ namespace Devenv
     }
 
     [Com(typeof(SolutionConfigurations))]
-    sealed class VsSolutionConfigurations : IEnumerable
+    sealed class VsSolutionConfigurations : VsCollection<VsSolutionConfiguration>
     {
-        internal readonly List<VsSolutionConfiguration> Items = new List<VsSolutionConfiguration>();
-        public int Count => Items.Count;
-        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
     }
 
     /// <summary>Builds with the .NET SDK: dotnet build / clean in the background, the output in the

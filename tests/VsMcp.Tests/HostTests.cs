@@ -196,7 +196,7 @@ namespace VsMcp.Tests
             Assert.Equal("Program.cs", (string)_vs.Call("open_file", new { path = file, line = 5 })["opened"]);
             Assert.False((bool)_vs.Call("save_all")["saved"]);
 
-            DevenvHost.UiThread.Invoke(() => _f.Host.Dte.Documents.Open.Single().Saved = false);
+            DevenvHost.UiThread.Invoke(() => _f.Host.Dte.Documents.Items.Single().Saved = false);
             JToken docs = _vs.Call("documents", new { unsaved_only = true });
             Assert.Equal(1, (int)docs["unsaved_count"]);
             Assert.True((bool)docs["documents"][0]["active"]);
