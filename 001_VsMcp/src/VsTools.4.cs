@@ -297,7 +297,7 @@ namespace VsMcp
             await Task.Delay(750);
             return await LastBuildResultAsync(true);
         }
-    
+
         static JObject BuildWaitTool() => Tool("build_wait",
             "Wait for the running build to finish and return its result (errors and the end of the build log). Returns at once with the last build's result when no build runs.",
             new JObject { ["timeout_seconds"] = Prop("integer", "How long to wait (max 280); the build keeps running after a timeout", 50) });
@@ -355,5 +355,5 @@ namespace VsMcp
             target.SetBreakWhenThrown(breakWhenThrown.Value, setting);
             return new JObject { ["group"] = target.Name, ["exception"] = setting.Name, ["break_when_thrown"] = setting.BreakWhenThrown };
         }
-}
+    }
 }

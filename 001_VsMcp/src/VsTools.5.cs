@@ -283,7 +283,7 @@ namespace VsMcp
                 result["note"] = "File is over 64 MB: only its last 64 MB were read (line numbers count from there).";
             return result;
         }
-    
+
         /// The VsMcp instance on another port, as instances lists it; null when nothing answers there.
         async Task<JObject> ProbeAsync(int port)
         {
@@ -336,5 +336,5 @@ namespace VsMcp
                 }
             }
         }
-}
+    }
 }

@@ -159,7 +159,7 @@ namespace VsMcp
             }
             return TestRunState(run, maxFails);
         }
-    
+
         static JObject TestTool() => Tool("run_tests",
             "Build and run the solution's unit tests (vstest) and return the counts and the failed tests. A run that outlasts timeout_seconds keeps going: follow it with test_status.",
             new JObject
@@ -308,5 +308,5 @@ namespace VsMcp
         {
             try { process?.Kill(entireProcessTree: true); } catch (Exception) { }
         }
-}
+    }
 }

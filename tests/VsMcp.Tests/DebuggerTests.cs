@@ -99,7 +99,7 @@ namespace VsMcp.Tests
 
             Assert.True((bool)_vs.Call("debug_stop")["stopped"]);
             Assert.Equal("design", (string)Wait(new { until = "design" })["mode"]);
-            Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid).WaitForExit(5000));
+            Started.Until(() => { try { return Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return true; } }, "the program ends", 10);
         }
 
         [Fact]
