@@ -83,11 +83,6 @@ namespace Microsoft.VisualStudio.Shell
     {
         public ProvideAutoLoadAttribute(string cmdUiContextGuid, PackageAutoLoadFlags flags)
         {
-            LoadGuid = new Guid(cmdUiContextGuid);
-            Flags = flags;
         }
-
-        public Guid LoadGuid { get; }
-        public PackageAutoLoadFlags Flags { get; }
     }
 }
