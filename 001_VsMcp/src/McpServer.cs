@@ -60,7 +60,8 @@ namespace VsMcp
 
         /// <summary>Loads the access token: the VSMCP_TOKEN environment variable wins, then
         /// %APPDATA%\VsMcp\token.txt. Returns null when neither is set (localhost
-        /// requests are then accepted without authentication).</summary>
+        /// requests are then accepted without authentication), and a token no client knows
+        /// when the file exists but cannot be read.</summary>
         private static string LoadToken(out string source)
         {
             source = null;
@@ -82,8 +83,12 @@ namespace VsMcp
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // The file is there but cannot be read (locked, access denied): authentication
+                // stays on with a token no client knows, so every request is refused.
+                source = TokenFile + ", which could not be read (" + e.Message + "): every request is refused";
+                return Guid.NewGuid().ToString("N");
             }
             return null;
         }

@@ -343,11 +343,12 @@ namespace VsMcp
 
             string solution = await CurrentSolutionAsync();
 
-            // ActiveLease takes the lock itself, so it is read first and expiry is applied before
-            // the claim decision below.
-            Lease l = ActiveLease();
+            // ActiveLease (which applies expiry) is read under the same lock as the claim decision
+            // below; the lock is re-entrant. Two concurrent claims cannot both see no lease.
+            Lease l;
             lock (_lock)
             {
+                l = ActiveLease();
                 // A live lease held under a different token refuses the claim; a matching token
                 // refreshes the owner, solution and idle clock instead.
                 if (l != null && !string.Equals(l.Token, leaseToken, StringComparison.Ordinal))

@@ -200,11 +200,11 @@ namespace VsMcp
                     designs = _designCount;
                 }
 
-                // break and design count either a new event or the current mode. run checks only
-                // the mode, so a run that has already ended by the next poll is missed.
+                // break, run and design count either a new event or the current mode, so a run
+                // that has already ended by the next poll is not missed.
                 if (until == "break" && (breaks > startBreaks || mode == dbgDebugMode.dbgBreakMode))
                     reason = "break";
-                else if (until == "run" && mode == dbgDebugMode.dbgRunMode)
+                else if (until == "run" && (runs > startRuns || mode == dbgDebugMode.dbgRunMode))
                     reason = "run";
                 else if (until == "design" && (designs > startDesigns || mode == dbgDebugMode.dbgDesignMode))
                     reason = "design";

@@ -123,10 +123,10 @@ namespace VsMcpBridge
                             // drops this probe's session.
                             done.Headers.TryAddWithoutValidation("X-VsMcp-Session", req.Headers.GetValues("X-VsMcp-Session").First());
                             if (token != null) done.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
-                            http.SendAsync(done).GetAwaiter().GetResult().Dispose();
+                            try { http.SendAsync(done).GetAwaiter().GetResult().Dispose(); } catch (Exception) { }
                         }
                         // The exit code reflects only the /status answer; the cleanup DELETE's
-                        // result is disposed unread.
+                        // result is disposed unread, and its failure is ignored.
                         return response.IsSuccessStatusCode ? 0 : 1;
                     }
                 }

@@ -92,14 +92,15 @@ namespace VsMcpBridge
             return id.Length <= 8 ? id : id.Substring(0, 8);
         }
 
-        public async Task EndAsync(string id, string why)
+        public async Task EndAsync(string id, string why, bool onlyIfIdle = false)
         {
             Session session;
             lock (_lock)
             {
                 // Removal happens under the lock, so when a sweep and an explicit end race, only
-                // one of them releases the leases.
-                if (!_sessions.TryGetValue(id, out session))
+                // one of them releases the leases. A sweep ends only a session still idle now,
+                // not one that was heard from since its snapshot.
+                if (!_sessions.TryGetValue(id, out session) || (onlyIfIdle && DateTime.Now - session.LastSeen <= SessionIdle))
                     return;
                 _sessions.Remove(id);
                 LastActivity = DateTime.Now;
@@ -114,7 +115,7 @@ namespace VsMcpBridge
             lock (_lock)
                 stale = _sessions.Values.Where(s => DateTime.Now - s.LastSeen > SessionIdle).Select(s => s.Id).ToList();
             foreach (string id in stale)
-                await EndAsync(id, "no heartbeat for " + ((int)SessionIdle.TotalMinutes) + " min").ConfigureAwait(false);
+                await EndAsync(id, "no heartbeat for " + ((int)SessionIdle.TotalMinutes) + " min", onlyIfIdle: true).ConfigureAwait(false);
         }
 
         public async Task<List<VsInstance>> InstancesAsync(bool fresh = false)
@@ -509,9 +510,9 @@ namespace VsMcpBridge
             }
             catch
             {
-                // Any failure of the probe is cached as "no leases" for that port and process, and
-                // it is not probed again.
-                leased = false;
+                // A failed probe (a busy window, a timeout) is not cached: this call goes on as if
+                // there were no leases, and the next call probes again.
+                return false;
             }
             lock (_lock)
                 _hasLeases[key] = leased; // cached per port and process

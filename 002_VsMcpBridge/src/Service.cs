@@ -251,6 +251,14 @@ namespace VsMcpBridge
 
         async Task HandleRequestAsync(NetworkStream stream, HttpRequest req)
         {
+            // A browser page names its Origin: only loopback or localhost pages get through, with
+            // or without a token, so a foreign page cannot drive Visual Studio through the service.
+            if (req.Headers.TryGetValue("Origin", out string origin) && !string.IsNullOrEmpty(origin) && origin != "null" &&
+                (!Uri.TryCreate(origin, UriKind.Absolute, out Uri uri) || (!uri.IsLoopback && uri.Host != "localhost")))
+            {
+                await WriteResponseAsync(stream, 403, "Forbidden", "text/plain", "origin not allowed", req.KeepAlive).ConfigureAwait(false);
+                return;
+            }
             // The check comes before routing, so /status and unknown paths also need the token.
             if (!IsAuthorized(req))
             {

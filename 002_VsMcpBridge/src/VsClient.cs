@@ -51,10 +51,10 @@ namespace VsMcpBridge
                 return a.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? a.Substring(7).Trim() : a;
             }
             string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VsMcp", "token.txt");
-            // An empty or whitespace-only file counts as no token, and a file that cannot be read
-            // is ignored, so the result is null and requests go out without an Authorization
-            // header.
-            try { if (File.Exists(file)) { t = File.ReadAllText(file).Trim(); return t.Length > 0 ? t : null; } } catch (Exception) { }
+            // An empty or whitespace-only file counts as no token. A file that is there but cannot
+            // be read gives a token no one knows, so the service refuses every request rather
+            // than running without authentication.
+            try { if (File.Exists(file)) { t = File.ReadAllText(file).Trim(); return t.Length > 0 ? t : null; } } catch (Exception) { return Guid.NewGuid().ToString("N"); }
             return null;
         }
 

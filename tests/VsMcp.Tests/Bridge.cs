@@ -15,20 +15,39 @@ namespace VsMcp.Tests
         Started(Process process) { Process = process; }
 
         /// A devenv window on a solution, once it has announced itself.
-        public static Started Devenv(string solution)
+        public static Started Devenv(string solution, Action<ProcessStartInfo> edit = null)
         {
-            var started = new Started(Process.Start(new ProcessStartInfo(Programs.Devenv, solution) { RedirectStandardOutput = true }));
+            var psi = new ProcessStartInfo(Programs.Devenv, solution) { RedirectStandardOutput = true };
+            edit?.Invoke(psi);
+            var started = new Started(Process.Start(psi));
             Until(() => InstanceFiles().Any(j => (int)j["process_id"] == started.Process.Id), "devenv announces itself");
             return started;
         }
 
         /// The bridge service, once it listens.
-        public static Started Service()
+        public static Started Service(Action<ProcessStartInfo> edit = null)
         {
-            var started = new Started(Process.Start(new ProcessStartInfo(Programs.Bridge, "--service") { RedirectStandardError = true }));
+            var psi = new ProcessStartInfo(Programs.Bridge, "--service") { RedirectStandardError = true };
+            edit?.Invoke(psi);
+            var started = new Started(Process.Start(psi));
             Until(() => { try { using var t = new System.Net.Sockets.TcpClient("127.0.0.1", Mcp.BridgePort); return true; } catch { return false; } }, "the service listens");
             return started;
         }
+
+        /// A token file that is there but cannot be read, because this process holds it locked, in
+        /// an application-data folder of its own; edit starts a program on it without VSMCP_TOKEN.
+        public static FileStream LockedTokenFile(out Action<ProcessStartInfo> edit)
+        {
+            string config = Directory.CreateTempSubdirectory().FullName;
+            var file = new FileStream(Path.Combine(Directory.CreateDirectory(Path.Combine(config, "VsMcp")).FullName, "token.txt"), FileMode.Create, FileAccess.Write, FileShare.None);
+            file.Write(System.Text.Encoding.ASCII.GetBytes(Mcp.Token));
+            file.Flush();
+            edit = psi => { psi.Environment["XDG_CONFIG_HOME"] = config; psi.Environment.Remove("VSMCP_TOKEN"); };
+            return file;
+        }
+
+        /// Stops (STOP) or resumes (CONT) the process, as a busy window does not answer.
+        public void Signal(string signal) => Process.Start("kill", $"-{signal} {Process.Id}").WaitForExit();
 
         public int Port => (int)InstanceFiles().Single(j => (int)j["process_id"] == Process.Id)["port"];
 

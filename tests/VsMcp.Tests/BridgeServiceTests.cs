@@ -55,6 +55,9 @@ namespace VsMcp.Tests
                 Assert.DoesNotContain(Status()["sessions"], s => (string)s["folders"].FirstOrDefault() == "/nowhere");
 
                 Assert.Equal(HttpStatusCode.Forbidden, client.Send(HttpMethod.Get, null, token: "wrong", path: "/status").StatusCode);
+                string ping = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}";
+                Assert.Equal(HttpStatusCode.Forbidden, client.Send(HttpMethod.Post, ping, edit: r => r.Headers.Add("Origin", "http://evil.example")).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, client.Send(HttpMethod.Post, ping, edit: r => r.Headers.Add("Origin", "http://localhost:3000")).StatusCode);
                 Assert.Equal(HttpStatusCode.NotFound, client.Send(HttpMethod.Post, "{}", path: "/other").StatusCode);
                 Assert.Equal(HttpStatusCode.MethodNotAllowed, client.Send(HttpMethod.Put, "{}").StatusCode);
                 Assert.Equal(411, Mcp.RawStatus(Mcp.BridgePort, "POST /mcp HTTP/1.1\r\nTransfer-Encoding: chunked\r\n\r\n"));
@@ -66,6 +69,11 @@ namespace VsMcp.Tests
             window.Process.Kill();
             using (Started.Service())
                 Assert.Equal(37, ((JArray)Client("s2").Rpc("tools/list")["result"]["tools"]).Count);
+
+            // A token file that cannot be read leaves authentication on: nothing gets in.
+            using (Started.LockedTokenFile(out var unreadable))
+            using (Started.Service(unreadable))
+                Assert.Equal(HttpStatusCode.Forbidden, Client().Send(HttpMethod.Get, null, token: null, path: "/status").StatusCode);
         }
 
         [Fact]

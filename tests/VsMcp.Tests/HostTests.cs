@@ -60,6 +60,11 @@ namespace VsMcp.Tests
             Assert.Equal(HttpStatusCode.BadRequest, _vs.Send(HttpMethod.Post, "{not json").StatusCode);
             Assert.Equal(HttpStatusCode.LengthRequired, _vs.Send(HttpMethod.Post, ping, edit: r => r.Headers.TransferEncodingChunked = true).StatusCode);
             Assert.Equal(413, Mcp.RawStatus(_f.Port, "POST /mcp HTTP/1.1\r\nContent-Length: 8388609\r\n\r\n"));
+
+            // A token file that cannot be read leaves authentication on: nothing gets in.
+            using (Started.LockedTokenFile(out var unreadable))
+            using (var window = Started.Devenv(Path.Combine(Samples.Copy("Broken"), "Broken.sln"), unreadable))
+                Assert.Equal(HttpStatusCode.Forbidden, new Mcp(window.Port).Send(HttpMethod.Post, ping, token: null).StatusCode);
         }
 
         [Fact]

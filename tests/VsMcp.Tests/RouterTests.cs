@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using VsMcpBridge;
 using Xunit;
@@ -124,6 +125,21 @@ namespace VsMcp.Tests
             string error = Error(() => Call(s, "solution_info"));
             Assert.Contains("several solutions are there", error);
             Assert.Contains(Path.Combine(dir, "Other.sln"), error);
+        }
+
+        [Fact]
+        public void AToolListProbeThatTimesOutIsTriedAgainOnTheNextCall()
+        {
+            string dir = Samples.Copy("Calc");
+            using var window = Started.Devenv(Path.Combine(dir, "Calc.sln"));
+            Session s = _router.Touch("busy", new[] { dir }, "busy");
+            // The window does not answer while the call asks for its tools (10 s), then resumes.
+            window.Signal("STOP");
+            var busy = _router.CallAsync(s, "get_errors", new JObject());
+            Thread.Sleep(13000);
+            window.Signal("CONT");
+            Assert.Contains("Claim the solution first", (string)busy.GetAwaiter().GetResult()["content"][0]["text"]);
+            Assert.Equal(0, (int)Call(s, "get_errors")["errors"]);
         }
 
         [Fact]
