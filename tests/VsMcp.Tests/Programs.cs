@@ -10,7 +10,7 @@ namespace VsMcp.Tests
         public static readonly string Root = FindRoot();
         static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name; // bin/<Config>/net10.0
 
-        public static string Bridge => Path.Combine(Root, "002_VsMcpBridge", "bin", Config, "net10.0", "VsMcpBridge");
+        public static string Bridge => Path.Combine(Root, "VsMcpBridge", "bin", Config, "net10.0", "VsMcpBridge");
         public static string Devenv => Path.Combine(Root, "stubs", "devenv", "bin", Config, "net10.0", "devenv");
         public static string Samples => Path.Combine(Root, "tests", "Samples");
 
