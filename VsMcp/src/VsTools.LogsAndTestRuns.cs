@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using EnvDTE;
+using EnvDTE80;
 using Microsoft.VisualStudio.Threading;
 using Newtonsoft.Json.Linq;
 
@@ -189,7 +190,7 @@ namespace VsMcp
             void Walk(Project p)
             {
                 if (p == null) return;
-                if (p.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+                if (p.Kind == ProjectKinds.vsProjectKindSolutionFolder)
                 {
                     foreach (ProjectItem pi in p.ProjectItems) Walk(pi.SubProject);
                     return;

@@ -233,10 +233,10 @@ namespace VsMcp
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             {
-                truncated = stream.Length > 64 * 1024 * 1024;
+                truncated = stream.Length > MaxFileRead;
                 // Only the last 64 MiB are read; the seek lands mid-line, which is why the first
                 // split line is dropped below.
-                if (truncated) stream.Seek(-64 * 1024 * 1024, SeekOrigin.End);
+                if (truncated) stream.Seek(-MaxFileRead, SeekOrigin.End);
                 using (var reader = new StreamReader(stream))
                 {
                     var lines = SplitLines(reader.ReadToEnd());

@@ -469,7 +469,7 @@ namespace VsMcp
             if (p == null) return;
 
             // Solution folders: recurse into their children.
-            if (p.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+            if (p.Kind == ProjectKinds.vsProjectKindSolutionFolder)
             {
                 // SubProject is null for items that are not projects, such as plain files in a
                 // solution folder; the null check at the top of the method skips them.
@@ -492,7 +492,7 @@ namespace VsMcp
             {
                 ThreadHelper.ThrowIfNotOnUIThread();
                 if (p == null) return;
-                if (p.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+                if (p.Kind == ProjectKinds.vsProjectKindSolutionFolder)
                 {
                     foreach (ProjectItem pi in p.ProjectItems) Walk(pi.SubProject);
                     return;

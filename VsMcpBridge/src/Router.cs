@@ -432,9 +432,9 @@ namespace VsMcpBridge
                 // Launches younger than StartupWait count toward the 25-window cap alongside
                 // running windows, so parallel starts cannot overshoot it.
                 int live = instances.Count + _launching.Count(kv => DateTime.Now - kv.Value < StartupWait);
-                if (live >= 25)
+                if (live >= VsClient.MaxInstances)
                     throw new InvalidOperationException(
-                        $"{25} Visual Studio windows are already running, the most the bridge handles. " +
+                        $"{VsClient.MaxInstances} Visual Studio windows are already running, the most the bridge handles. " +
                         "Close one, or use a running window with vs_session action=select. " + Running(instances));
                 // A launch entry older than StartupWait is treated as dead and this session starts
                 // a new one. A younger entry means this session only waits for that window.
@@ -960,7 +960,7 @@ namespace VsMcpBridge
             while (Discovery.IsDevenvAlive(window.ProcessId))
             {
                 if (DateTime.Now > deadline)
-                    return ErrorResult($"{window} (process {window.ProcessId}) was told to close but is still open after {60} s. " +
+                    return ErrorResult($"{window} (process {window.ProcessId}) was told to close but is still open after 60 s. " +
                                        "It may be showing a dialog: ask the user to look at it.");
                 await Task.Delay(500).ConfigureAwait(false);
             }
@@ -1020,7 +1020,7 @@ namespace VsMcpBridge
                     ["since"] = x.Started.ToString("HH:mm"),
                     ["last_call"] = x.LastSeen.ToString("HH:mm:ss"),
                 }).ToArray());
-                var json = new JObject { ["windows"] = windows, ["sessions"] = sessions, ["max_windows"] = 25 };
+                var json = new JObject { ["windows"] = windows, ["sessions"] = sessions, ["max_windows"] = VsClient.MaxInstances };
                 if (s != null)
                 {
                     json["session_folders"] = new JArray(s.Folders.ToArray());

@@ -31,7 +31,7 @@ namespace VsMcpBridge {
             // Probes ports 8765 to 8789, the same 25 ports the announcement check accepts, and
             // skips any port an announcement already claims. A probe hit can therefore never
             // replace an announced entry.
-            var probes = await Task.WhenAll(Enumerable.Range(8765, 25).Where(p => !found.ContainsKey(p)).Select(vs.ProbeAsync)).ConfigureAwait(false);
+            var probes = await Task.WhenAll(Enumerable.Range(VsClient.BasePort, VsClient.MaxInstances).Where(p => !found.ContainsKey(p)).Select(vs.ProbeAsync)).ConfigureAwait(false);
             foreach (var hit in probes.Where(i => i != null)) {
                 found[hit.Port] = hit;
             }
@@ -54,7 +54,7 @@ namespace VsMcpBridge {
                     var pid = (int?)j["process_id"] ?? 0;
                     // A missing port or process id reads as 0, which fails these checks, so that
                     // file is deleted. The port bounds match the probe range in FindAsync.
-                    if (port < 8765 || port >= 8790 || !IsDevenvAlive(pid)) {
+                    if (port < VsClient.BasePort || port >= VsClient.BasePort + VsClient.MaxInstances || !IsDevenvAlive(pid)) {
                         // Only a file that parsed gets here. A file that fails to parse or read is
                         // skipped by the catch below and stays on disk.
                         File.Delete(file);  // leftover of a VS instance that died

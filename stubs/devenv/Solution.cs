@@ -15,7 +15,7 @@ namespace Devenv
     [Com(typeof(Solution))]
     sealed class VsSolution
     {
-        internal const string FolderKind = "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}";
+        internal const string FolderKind = ProjectKinds.vsProjectKindSolutionFolder;
         const string CSharpKind = "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
         const string SlnFolderType = "{2150E333-8FDC-42A3-9474-1A3956D46DE8}"; // how a .sln file marks a solution folder
         static readonly Regex ProjectLine = new Regex(@"^Project\(""(?<kind>\{[^}]+\})""\)\s*=\s*""(?<name>[^""]*)"",\s*""(?<path>[^""]*)"",\s*""(?<guid>\{[^}]+\})""", RegexOptions.Multiline);
