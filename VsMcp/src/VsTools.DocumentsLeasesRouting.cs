@@ -269,7 +269,7 @@ namespace VsMcp
             // solution_info also reports who holds the lease, or null when nobody does, so an
             // agent can see the holder before claiming.
             if (name == "solution_info" && result is JObject o)
-                o["in_use_by"] = LeaseStatus() ?? (JToken)null;
+                o["in_use_by"] = LeaseStatus();
             return result;
         }
 

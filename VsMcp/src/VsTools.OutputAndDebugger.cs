@@ -24,7 +24,7 @@ namespace VsMcp
         {
             await _jtf.SwitchToMainThreadAsync();
             // LastBuildInfo is the number of failed projects, so 0 means success.
-            var failed = ((_Solution)_dte.Solution).SolutionBuild.LastBuildInfo;
+            var failed = _dte.Solution.SolutionBuild.LastBuildInfo;
             int errorCount, warningCount;
             // Only errors, at most 50; the counts still include everything.
             var errors = ReadErrorList(false, false, 50, out errorCount, out warningCount);
@@ -56,7 +56,7 @@ namespace VsMcp
             // only be made from the UI thread.
             await _jtf.SwitchToMainThreadAsync();
 
-            var build = ((_Solution)_dte.Solution).SolutionBuild;
+            var build = _dte.Solution.SolutionBuild;
             var state = BuildState();
             DateTime? began, ended;
             string what;
@@ -479,7 +479,7 @@ namespace VsMcp
                             {
                                 // Frames without source info throw here; they are still listed,
                                 // just without file and line.
-                                try { entry["file"] = f2.FileName; entry["line"] = (long)f2.LineNumber; }
+                                try { entry["file"] = f2.FileName; entry["line"] = f2.LineNumber; }
                                 catch { }
                             }
                             frames.Add(entry);

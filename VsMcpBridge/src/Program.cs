@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Runtime.InteropServices;
-using VsMcpBridge;
 using Newtonsoft.Json.Linq;
 
 namespace VsMcpBridge

@@ -488,8 +488,7 @@ namespace VsMcpBridge
         {
             lock (_lock)
             {
-                VsInstance chosen = Choose(s, i, how, out string error) ?? throw new InvalidOperationException(error);
-                return chosen;
+                return Choose(s, i, how, out string error) ?? throw new InvalidOperationException(error);
             }
         }
 
@@ -1009,9 +1008,9 @@ namespace VsMcpBridge
                     item["this_session"] = s != null && chosen != null && chosen.Port == i.Port;
                     item["routed_to"] = holder == null ? null : (ReferenceEquals(holder, s) ? "this session" : holder.Owner);
                     item["opened_by"] = _startedBy.TryGetValue(i.ProcessId, out Session opener) ? (ReferenceEquals(opener, s) ? "this session" : opener.Owner) : null;
-                    return (JToken)item;
+                    return item;
                 }).ToArray());
-                var sessions = new JArray(_sessions.Values.OrderBy(x => x.Started).Select(x => (JToken)new JObject
+                var sessions = new JArray(_sessions.Values.OrderBy(x => x.Started).Select(x => new JObject
                 {
                     ["owner"] = x.Owner,
                     ["this_session"] = ReferenceEquals(x, s),
