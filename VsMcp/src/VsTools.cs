@@ -52,7 +52,7 @@ namespace VsMcp
         TestRun _testRun;
         const string ClrExceptions = "Common Language Runtime Exceptions";
 
-        // The port this instance is listening on and its lease token.
+        // The port this instance is listening on and its bearer token.
         public int Port { get; set; }
         public string Token { get; set; }
         public int BasePort { get; set; } = 8765;
